@@ -39,6 +39,12 @@ namespace Episerver.Marketing.Connector.Forms
             // the manager and the replacement character.
             context.Services.AddSingleton<IFormsRepository, FormsRepository>();
 
+            // External system: the active connectors' data sources, offered to the forms framework.
+            context.Services.AddSingleton<IExternalSystem, MarketingConnectorMapping>();
+
+            // Autofill provider: suggests form values from the visitor's profile in the connector.
+            context.Services.AddSingleton<IAutofillProvider, MarketingConnectorAutofill>();
+
             // Form-container-level validator: flags forms whose ConnectedDataSource entry
             // targets the "Marketing_Connectors" system but has no data source selected.
             context.Services.AddCmsValidator<MarketingConnectorMappingValidator>();
