@@ -125,6 +125,8 @@ public class JobTests
     [InlineData("submit-only", false)]
     [InlineData("no data source", false)]
     [InlineData("no fields", false)]
+    [InlineData("connector gone", false)]
+    [InlineData("data source gone", false)]
     [InlineData(nameof(PredefinedHiddenElementBlockProxy), false)]
     [InlineData(nameof(VisitorDataHiddenElementBlockProxy), false)]
     public void AutofillSuggestsOnlyWhenOnForAProfileAndAVisibleElement(string @case, bool suggests)
@@ -140,6 +142,8 @@ public class JobTests
         var fields = @case == "no fields" ? new RemoteFieldInfo[0] : new[] { new RemoteFieldInfo { ColumnId = "email" } };
         ElementBlockBase element = @case == nameof(PredefinedHiddenElementBlockProxy) ? new PredefinedHiddenElementBlockProxy()
             : @case == nameof(VisitorDataHiddenElementBlockProxy) ? new VisitorDataHiddenElementBlockProxy() : new TextboxElementBlock();
+        if (@case == "connector gone") _manager.Connectors.Clear();
+        if (@case == "data source gone") _connector.DataSources.Remove(_contacts);
 
         var values = _host.GetInstance<IAutofillProvider>().GetSuggestedValues(datasource, fields, element, new FormContainerBlock(), null);
 
@@ -205,10 +209,15 @@ public class JobTests
     [InlineData("no active connector", true, false)]
     [InlineData("failed save", false, true)]
     [InlineData("failed save", true, false)]
+    [InlineData("failed save", null, true)]
+    [InlineData("no active connector", null, true)]
+    [InlineData("connector gone", false, true)]
+    [InlineData("data source gone", false, true)]
     [InlineData("no mapping table", false, false)]
-    public void SubmissionCancelsWithTheConfiguredMessageUnlessErrorsAreHidden(string @case, bool hideErrors, bool cancelled)
+    public void SubmissionCancelsWithTheConfiguredMessageUnlessErrorsAreHidden(string @case, bool? hideErrors, bool cancelled)
     {
-        _manager.GlobalSettings.HideSubmissionError = hideErrors;
+        if (hideErrors == null) _manager.GlobalSettings = null;
+        else _manager.GlobalSettings.HideSubmissionError = hideErrors.Value;
         var log = new Log();
         var actor = new MarketingConnectorActor(_manager, _host.GetInstance<IFormsRepository>(), log, _host.GetInstance<IExternalFieldMappingService>())
         {
@@ -216,12 +225,14 @@ public class JobTests
             SubmissionData = @case == "no submission data" ? null : new Submission { Data = new Dictionary<string, object> { ["__field_1"] = "ann@example.com" } }
         };
         if (@case == "no active connector") _manager.Connectors.Clear();
+        if (@case == "connector gone") _manager.Connectors[0] = new InMemoryConnector { Id = Guid.NewGuid(), InstanceId = Guid.NewGuid(), Name = "Other" };
+        if (@case == "data source gone") _connector.DataSources.Clear();
 
         var result = (MarketingConnectorFormSubmissionResult)actor.Run(null);
 
         Assert.Equal(cancelled, result.CancelSubmit);
-        Assert.Equal(cancelled ? "failed" : "", result.ErrorMessage);
-        Assert.Equal(@case is "no active connector" or "failed save", log.Errors.Any());
+        if (hideErrors != null) Assert.Equal(cancelled ? "failed" : "", result.ErrorMessage);
+        Assert.Equal(@case is not ("no submission data" or "no mapping table"), log.Errors.Any());
         Assert.Empty(_connector.Saved);
     }
 

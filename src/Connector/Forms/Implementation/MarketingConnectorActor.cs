@@ -103,13 +103,14 @@ namespace Episerver.Marketing.Connector.Forms.Implementation
                 string failureMessage = "There are currently no active connectors.";
 
                 // With no active connector, the submission is cancelled with the configured
-                // failure message unless errors are hidden. An error is logged either way.
+                // failure message unless errors are hidden; with no global settings stored,
+                // errors are not hidden. An error is logged either way.
                 var globalSettings = _mcManager.GetGlobalSettings();
-                if (!globalSettings.HideSubmissionError)
+                if (globalSettings?.HideSubmissionError != true)
                 {
                     result.CancelSubmit = true;
-                    result.ErrorMessage = globalSettings.FormSubmissionFailureMessage;
-                    failureMessage += globalSettings.FormSubmissionFailureMessage;
+                    result.ErrorMessage = globalSettings?.FormSubmissionFailureMessage;
+                    failureMessage += globalSettings?.FormSubmissionFailureMessage;
                 }
 
                 _logHelper.Error(failureMessage, null);
@@ -141,8 +142,9 @@ namespace Episerver.Marketing.Connector.Forms.Implementation
                             var connectorInstanceId = _formsRepo.ConvertAdaptedGuidToGuid(connectorData[1]);
                             var currentConnector = connectors.FirstOrDefault(connector => connector.InstanceId == connectorInstanceId
                                                                                         && connector.Id == connectorId);
-                            // Data source ids are compared as strings against the third segment.
-                            var currentDataSource = _mcManager.GetDataSources(currentConnector)
+                            // Data source ids are compared as strings against the third segment. A
+                            // connector that is gone gives no data source, and the save then fails.
+                            var currentDataSource = currentConnector == null ? null : _mcManager.GetDataSources(currentConnector)
                                                                 .FirstOrDefault(datasource => datasource.Id.ToString() == connectorData[2]);
                             // A fourth segment exists only for submission target entries;
                             // otherwise -1 tells PushDataToConnector to set no target. The initial

@@ -90,16 +90,17 @@ namespace Episerver.Marketing.Connector.Forms.Repositories
                     var connector = _mcManager.GetActiveConnectors()
                             .Where(c => c.InstanceId == connectorInstanceId && c.Id == connectorId)
                             .FirstOrDefault();
-                    var datasource = _mcManager.GetDataSources(connector)
+                    var datasource = connector == null ? null : _mcManager.GetDataSources(connector)
                         .Where(ds => ds.Id == connectorDataSourceId)
                         .FirstOrDefault();
 
                     // If the type is a submission only type, do not apply.  This is for the personalizeddate/invisibleproperty.  This is stored as dictionary fields
-                    Framework.Data.EntityProfile profile = datasource.GetType() != typeof(Framework.Data.SubmitOnlyDataSource) ? _mcManager.GetCurrentEntity(connector, datasource) : null;
+                    Framework.Data.EntityProfile profile = datasource != null && datasource.GetType() != typeof(Framework.Data.SubmitOnlyDataSource) ? _mcManager.GetCurrentEntity(connector, datasource) : null;
 
-                    // The profile is fetched only when the data source's exact runtime type is not
-                    // SubmitOnlyDataSource. Submit-only sources get no suggestions, and neither
-                    // does a connector that returns no current entity.
+                    // The profile is fetched only when the data source is found and its exact runtime
+                    // type is not SubmitOnlyDataSource. Submit-only sources get no suggestions, and
+                    // neither do a connector or data source that is gone or a connector that
+                    // returns no current entity.
                     if (profile != null)
                     {
                         // Values follow the order of remoteFieldInfos, but columns missing from
@@ -164,8 +165,8 @@ namespace Episerver.Marketing.Connector.Forms.Repositories
 
                 var customFieldName = field.Value.ColumnId;
                 // Keys become connector column ids. Example: a mapping __field_1→email with
-                // submitted "x" yields {email:"x"}.
-                fieldIdMappings.Add(customFieldName, submittedFieldValue);
+                // submitted "x" yields {email:"x"}. A later field mapped to the same column wins.
+                fieldIdMappings[customFieldName] = submittedFieldValue;
             }
 
             return fieldIdMappings;
@@ -196,21 +197,22 @@ namespace Episerver.Marketing.Connector.Forms.Repositories
             catch (Exception ex)
             {
                 var additionalMessage = new Exception("Unable to save entity for connector: " +
-                    currentConnector.Name + ", EntityType: " + criteria.Datasource.Name, ex);
+                    currentConnector?.Name + ", EntityType: " + criteria.Datasource?.Name, ex);
 
                 // Any failure during the save is rethrown in one of two forms chosen by the global
-                // settings. The actor cancels the submission only for CancelActionException.
+                // settings; with none stored, errors are not hidden. The actor cancels the
+                // submission only for CancelActionException.
                 var globalSettings = _mcManager.GetGlobalSettings();
                 // When errors are hidden, a plain exception naming the connector and data source
                 // is thrown; the actor logs it without cancelling.
-                if (globalSettings.HideSubmissionError)
+                if (globalSettings?.HideSubmissionError == true)
                 {
                     throw additionalMessage;
                 }
 
                 // Otherwise the configured failure message becomes the exception message, which
                 // the actor returns as the error while cancelling the submission.
-                throw new CancelActionException(globalSettings.FormSubmissionFailureMessage, ex);
+                throw new CancelActionException(globalSettings?.FormSubmissionFailureMessage, ex);
             }
         }
 
