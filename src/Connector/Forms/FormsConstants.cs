@@ -10,8 +10,7 @@ namespace Episerver.Marketing.Connector.Forms
     public static class FormsConstants
     {
         /// <summary>
-        /// Used both to build and to split data source ids; the actor splits on a literal '_' that
-        /// must stay equal to this value.
+        /// Used both to build and to split data source ids.
         /// </summary>
         public const char DataSourceIdListSeparator = '_';
 

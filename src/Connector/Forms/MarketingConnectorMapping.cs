@@ -39,7 +39,7 @@ namespace Episerver.Marketing.Connector.Forms
         /// <summary>
         /// This is needed for communication to the Datasources in the database.
         /// </summary>
-        public string Id => "Marketing_Connectors";
+        public string Id => FormsConstants.OwnerSystemId;
 
 
         /// <summary>

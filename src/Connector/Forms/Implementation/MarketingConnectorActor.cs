@@ -133,10 +133,9 @@ namespace Episerver.Marketing.Connector.Forms.Implementation
 
                         // Connector Id, Connector Instance Id, Datasource Id, Submission Target Id
                         // The order is required since this is a string split.
-                        var connectorData = mappedFieldData.ElementAtOrDefault(0).Value.DatasourceId.Split('_');
-                            // Only the first mapped entry's DatasourceId is split, on a literal
-                            // that matches the separator constant, so all mapped fields go to that
-                            // one data source. Example: "A'_B'_42_7" gives connector A, instance
+                        var connectorData = mappedFieldData.ElementAtOrDefault(0).Value.DatasourceId.Split(FormsConstants.DataSourceIdListSeparator);
+                            // Only the first mapped entry's DatasourceId is split, so all mapped
+                            // fields go to that one data source. Example: "A'_B'_42_7" gives connector A, instance
                             // B, data source 42 and submission target 7.
                             var connectorId = _formsRepo.ConvertAdaptedGuidToGuid(connectorData[0]);
                             var connectorInstanceId = _formsRepo.ConvertAdaptedGuidToGuid(connectorData[1]);

@@ -75,7 +75,7 @@ namespace Episerver.Marketing.Connector.Forms.Repositories
                      * id[1] is the connector instance id
                      * id[2] is the datasource id
                      */
-                    var id = selectedDatasource.Id.Split(Convert.ToChar(FormsConstants.DataSourceIdListSeparator));
+                    var id = selectedDatasource.Id.Split(FormsConstants.DataSourceIdListSeparator);
                     // The id was built as adaptedConnector_adaptedInstance_datasourceId, with an
                     // optional target id after it, so only positions 0 to 2 are read. Example:
                     // "A'_B'_42_7" gives connector A, instance B and data source 42.
